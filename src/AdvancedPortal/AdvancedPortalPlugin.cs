@@ -26,7 +26,8 @@ public sealed class AdvancedPortalPlugin : BaseUnityPlugin
                  {
                      typeof(RegisterPatch), typeof(UnregisterPatch), typeof(AdvancedPortals.UnlockPatch),
                      typeof(AdvancedPortals.TakeInputPatch), typeof(AdvancedPortals.VisiblePatch),
-                     typeof(AdvancedPortals.MouseCapturePatch), typeof(AdvancedPortals.EscapePatch)
+                     typeof(AdvancedPortals.MouseCapturePatch), typeof(AdvancedPortals.EscapePatch),
+                     typeof(AdvancedPortals.BeforeGamePairsPatch), typeof(AdvancedPortals.KeepOurPairPatch)
                  })
         {
             try

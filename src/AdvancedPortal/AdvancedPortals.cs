@@ -121,7 +121,7 @@ namespace AdvancedPortal
 
             Assets.ReadMeshes("portal.bin", out var visual, out var collision);
 
-            var material = Assets.Surface("portal.jpg", "portal_n.jpg", "portal_e.jpg");
+            var material = Assets.Surface("portal.jpg", "portal_n.jpg", "portal_e.jpg", 0f);
             material.name = "Advanced Portal";
             foreach (var prop in new[] { "_Glossiness", "_MetalGloss" })
                 if (material.HasProperty(prop)) material.SetFloat(prop, 0.25f);
@@ -675,6 +675,18 @@ namespace AdvancedPortal
                 }
                 return true;
             }
+        }
+    }
+
+    // the door: the local player entering the opening is sent through the portal
+    public sealed class AdvancedPortalDoor : MonoBehaviour
+    {
+        private void OnTriggerEnter(Collider other)
+        {
+            var player = other.GetComponentInParent<Player>();
+            if (player == null || player != Player.m_localPlayer) return;
+            var piece = GetComponentInParent<AdvancedPortalPiece>();
+            if (piece != null) piece.Enter(player);
         }
     }
 }
