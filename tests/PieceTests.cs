@@ -116,6 +116,8 @@ namespace AdvancedPortal.Tests
             EngineLoop.Frames(30);
 
             Assert.True(membrane.activeSelf);
+            // the game's "connected" effect played, blue
+            Assert.Equal(0.58f, Hue(GameObject.Find("vfx_portal_connected(Clone)").GetComponent<Light>().color), 3);
             // measured from the prefab's mesh, which stays as it was
             Assert.True(Turned(portal, "vortex a") > 1f);
             Assert.True(Turned(portal, "vortex b") < -1f);

@@ -62,6 +62,9 @@ public sealed class GameObject : Object
         return component;
     }
 
+    // an object active in the hierarchy with this name, as Unity's Find does for a plain name
+    public static GameObject Find(string name) => Live.FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
+
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
     public T[] GetComponents<T>() => components.OfType<T>().ToArray();
