@@ -21,12 +21,8 @@ public static class Mathf
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float MoveTowards(float current, float target, float maxDelta)
         => Math.Abs(target - current) <= maxDelta ? target : current + Math.Sign(target - current) * maxDelta;
-    public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1e-44f);
-    public static int RoundToInt(float f) => (int)Math.Round(f);
-    public static int FloorToInt(float f) => (int)Math.Floor(f);
 }
 
 public struct Color
@@ -43,11 +39,8 @@ public struct Color
 
     public static Color white => new Color(1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
     public static Color grey => new Color(0.5f, 0.5f, 0.5f);
-    public static Color gray => grey;
     public static Color red => new Color(1f, 0f, 0f);
-    public static Color green => new Color(0f, 1f, 0f);
     public static Color blue => new Color(0f, 0f, 1f);
     public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f);
 

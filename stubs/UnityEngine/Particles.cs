@@ -186,30 +186,4 @@ public class Gradient
         this.colorKeys = colorKeys;
         this.alphaKeys = alphaKeys;
     }
-
-    public Color Evaluate(float time)
-    {
-        Color c = Sample(colors.Select(k => (k.time, (Vector4)k.color)), time);
-        c.a = Sample(alphas.Select(k => (k.time, new Vector4(k.alpha, 0f, 0f, 0f))), time).x;
-        return c;
-    }
-
-    // Blend mode interpolates between the keys either side; Fixed mode takes the key at or after t.
-    private Vector4 Sample(IEnumerable<(float time, Vector4 value)> keys, float t)
-    {
-        var sorted = keys.OrderBy(k => k.time).ToArray();
-        if (sorted.Length == 0 || t <= sorted[0].time)
-        {
-            return sorted.Length == 0 ? new Vector4(1f, 1f, 1f, 1f) : sorted[0].value;
-        }
-        for (int i = 1; i < sorted.Length; i++)
-        {
-            if (t <= sorted[i].time)
-            {
-                float f = mode == GradientMode.Fixed ? 1f : (t - sorted[i - 1].time) / (sorted[i].time - sorted[i - 1].time);
-                return sorted[i - 1].value + (sorted[i].value - sorted[i - 1].value) * f;
-            }
-        }
-        return sorted[sorted.Length - 1].value;
-    }
 }

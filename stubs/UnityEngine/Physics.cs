@@ -57,7 +57,6 @@ public sealed class CapsuleCollider : Collider
 public sealed class MeshCollider : Collider
 {
     public Mesh sharedMesh { get; set; }
-    public bool convex { get; set; }
 
     internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : default;
 }

@@ -17,7 +17,6 @@ public sealed class Mesh : Object
 
     public IndexFormat indexFormat { get; set; }
     public Bounds bounds { get; set; }
-    public int vertexCount => vertexData.Length;
 
     // As in Unity, the getters hand out copies, and arrays that don't match the vertex count
     // (or triangles out of range of the vertices or the index format) are refused with an error.
@@ -291,7 +290,6 @@ public class Material : Object
     public Shader shader { get; set; }
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-    public string[] shaderKeywords { get => keywords.OrderBy(k => k).ToArray(); set => keywords = new HashSet<string>(value); }
 
     public bool HasProperty(string name) => shader != null && shader.FindPropertyIndex(name) >= 0;
     public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
@@ -304,7 +302,6 @@ public class Material : Object
     public void SetTexture(string name, Texture value) => textures[name] = value;
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
     internal override Object CloneAsset() => new Material(this);
 }

@@ -68,7 +68,6 @@ public sealed class Texture2D : Texture
         : throw new UnityException("Texture '" + name + "' is not readable, the memory for it can not be accessed from scripts.");
 
     public Color[] GetPixels() => (Color[])Readable().Clone();
-    public Color GetPixel(int x, int y) => Readable()[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
 
     public void SetPixels(Color[] colors)
     {

@@ -62,7 +62,6 @@ public class Transform : Component, IEnumerable
         return Divide(Quaternion.Inverse(localRotation) * (inParent - localPosition), localScale);
     }
 
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -97,35 +96,8 @@ public class Transform : Component, IEnumerable
 
 public sealed class RectTransform : Transform
 {
-    public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-    public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
-    public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
     public Vector2 anchoredPosition { get; set; }
-
-    // The lower left corner from the lower left anchor; setting it moves that corner alone.
-    public Vector2 offsetMin
-    {
-        get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
-        set
-        {
-            Vector2 change = value - offsetMin;
-            sizeDelta -= change;
-            anchoredPosition += Vector2.Scale(change, Vector2.one - pivot);
-        }
-    }
-
-    // The upper right corner from the upper right anchor; setting it moves that corner alone.
-    public Vector2 offsetMax
-    {
-        get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
-        set
-        {
-            Vector2 change = value - offsetMax;
-            sizeDelta += change;
-            anchoredPosition += Vector2.Scale(change, pivot);
-        }
-    }
 
     // Puts a RectTransform in place of a plain Transform, keeping placement, parent and children.
     internal static void Ensure(GameObject go)

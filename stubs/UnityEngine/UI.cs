@@ -32,8 +32,6 @@ namespace UnityEngine.Events
         [NonSerialized] private readonly List<UnityAction> listeners = new();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -67,7 +65,6 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
 
         internal override Type Requires => typeof(RectTransform);
     }

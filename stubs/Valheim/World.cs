@@ -95,11 +95,6 @@ public class RandEventSystem : MonoBehaviour
         }
     }
 
-    public RandomEvent GetCurrentRandomEvent()
-    {
-        return m_activeEvent;
-    }
-
     public RandomEvent GetBossEvent()
     {
         return m_activeEvent != null && m_activeEvent.m_bossEvent ? m_activeEvent : null;

@@ -98,7 +98,6 @@ public class ZPackage
     }
 
     public void Write(int value) => m_writer.Write(value);
-    public void Write(long value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value ?? "");
@@ -116,29 +115,12 @@ public class ZPackage
         m_writer.Write(v.z);
     }
 
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
-    }
-
-    public void Write(byte[] data)
-    {
-        m_writer.Write(data.Length);
-        m_writer.Write(data);
-    }
-
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public byte[] GetArray()
     {
@@ -227,11 +209,6 @@ public class ZNet : MonoBehaviour
     public bool IsServer()
     {
         return true;
-    }
-
-    public long GetUID()
-    {
-        return ZDOMan.GetSessionID();
     }
 }
 
