@@ -117,15 +117,6 @@ public struct Bounds
         center = (low + high) * 0.5f;
         extents = (high - low) * 0.5f;
     }
-
-    public void Encapsulate(Bounds bounds)
-    {
-        Encapsulate(bounds.min);
-        Encapsulate(bounds.max);
-    }
-
-    public bool Contains(Vector3 point)
-        => point.x >= min.x && point.y >= min.y && point.z >= min.z && point.x <= max.x && point.y <= max.y && point.z <= max.z;
 }
 
 public struct LayerMask

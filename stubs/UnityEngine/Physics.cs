@@ -12,21 +12,6 @@ public class Collider : Component
     internal virtual Bounds LocalBounds => default;
 
     internal Vector3 WorldCenter => transform.TransformPoint(LocalBounds.center);
-
-    // The world-space box around the collider's local box.
-    public Bounds bounds
-    {
-        get
-        {
-            Vector3 c = LocalBounds.center, e = LocalBounds.extents;
-            var result = new Bounds(transform.TransformPoint(c - e), Vector3.zero);
-            for (int corner = 1; corner < 8; corner++)
-            {
-                result.Encapsulate(transform.TransformPoint(c + Vector3.Scale(e, new Vector3(corner & 1, (corner >> 1) & 1, corner >> 2) * 2f - Vector3.one)));
-            }
-            return result;
-        }
-    }
 }
 
 public sealed class BoxCollider : Collider
@@ -35,14 +20,6 @@ public sealed class BoxCollider : Collider
     public Vector3 size { get; set; } = Vector3.one;
 
     internal override Bounds LocalBounds => new Bounds(center, size);
-}
-
-public sealed class SphereCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = 0.5f;
-
-    internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (2f * radius));
 }
 
 public sealed class CapsuleCollider : Collider

@@ -150,10 +150,8 @@ public class ZRoutedRpc
         list.Add(handler);
     }
 
-    public void Register(string name, Action<long> f) => Add(name, (sender, args) => f(sender));
     public void Register<T>(string name, Action<long, T> f) => Add(name, (sender, args) => f(sender, (T)args[0]));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, (sender, args) => f(sender, (T)args[0], (U)args[1]));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, (sender, args) => f(sender, (T)args[0], (U)args[1], (V)args[2]));
 
     // To the server, which on this local game is this machine.
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
