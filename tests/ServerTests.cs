@@ -103,6 +103,9 @@ namespace AdvancedPortal.Tests
             Assert.Equal(90f, za.GetFloat(YawKey), 3);
             Assert.Equal((Id(a), Vector3.zero, OwnExit, "Advanced Portal"),
                 (Target(b), zb.GetVec3(PosKey, Vector3.one), zb.GetFloat(ExitKey), zb.GetString(TargetNameKey)));
+            // a leads elsewhere: b no longer leads back to it
+            Choose(a, Ours(20f));
+            Assert.True(Target(b).IsNone());
         }
 
         [Fact]

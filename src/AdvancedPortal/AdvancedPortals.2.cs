@@ -449,6 +449,13 @@ internal static class AdvancedPortals
             exit = target0 != null ? target0.m_exitDistance : 1f;
         }
 
+        var previous = ZDOMan.instance.GetZDO(zdo.GetZDOID(TargetKey));
+        if (previous != null && previous.GetPrefab() == Hash && previous.GetZDOID(TargetKey) == id)
+        {
+            previous.SetOwner(ZDOMan.GetSessionID());
+            Clear(previous);
+        }
+
         Unpair(zdo);
         zdo.Set(TargetKey, target);
         zdo.Set(PosKey, dest.GetPosition());

@@ -398,7 +398,13 @@ namespace AdvancedPortal
                     var teleport = prefab != null ? prefab.GetComponentInChildren<TeleportWorld>(true) : null;
                     exit = teleport != null ? teleport.m_exitDistance : 1f;
                 }
-                // drop the old pairing first
+                // drop the old pairing first, and an Advanced Portal that led back here
+                var previous = ZDOMan.instance.GetZDO(portal.GetZDOID(TargetKey));
+                if (previous != null && previous.GetPrefab() == Hash && previous.GetZDOID(TargetKey) == uid)
+                {
+                    previous.SetOwner(ZDOMan.GetSessionID());
+                    Clear(previous);
+                }
                 Unpair(portal);
                 portal.Set(TargetKey, target);
                 portal.Set(PosKey, other.GetPosition());

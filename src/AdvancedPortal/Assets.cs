@@ -76,7 +76,7 @@ internal static class Assets
     {
         FieldInfo f = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
         // Yields nothing when the field or the ZDO manager is absent, rather than throwing.
-        if (!(f?.GetValue(ZDOMan.instance) is IDictionary dict))
+        if (ZDOMan.instance == null || !(f?.GetValue(ZDOMan.instance) is IDictionary dict))
         {
             yield break;
         }
