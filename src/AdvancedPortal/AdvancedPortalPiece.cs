@@ -1,13 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using TMPro;
 
 namespace AdvancedPortal
 {

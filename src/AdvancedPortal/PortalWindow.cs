@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -51,14 +51,6 @@ namespace BepInEx.Bootstrap
     }
 }
 
-namespace BepInEx.Configuration
-{
-    // The plugin names this namespace in its using lines but uses none of its settings.
-    public class ConfigFile
-    {
-    }
-}
-
 namespace BepInEx.Logging
 {
     public enum LogLevel

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: ParticleSystem with its module structs (which read and write the
 // system they came from), MinMaxCurve, MinMaxGradient and Gradient. Nothing is simulated.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine;
