@@ -362,7 +362,7 @@ namespace AdvancedPortal
             // rights to the ward area can do neither.
             if (!PrivateArea.CheckAccess(transform.position, 0f, true, false))
             {
-                ((Character)human).Message(MessageHud.MessageType.Center, "$piece_noaccess");
+                human.Message(MessageHud.MessageType.Center, "$piece_noaccess");
                 return true;
             }
             if (alt)
@@ -419,7 +419,7 @@ namespace AdvancedPortal
 
             if (ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoPortals))
             {
-                ((Character)player).Message(MessageHud.MessageType.Center, "$msg_blocked");
+                player.Message(MessageHud.MessageType.Center, "$msg_blocked");
                 return;
             }
             if (ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBossPortals))
@@ -427,20 +427,20 @@ namespace AdvancedPortal
                 if (RandEventSystem.instance.GetBossEvent() != null
                     || (ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out float bosses) && bosses > 0f))
                 {
-                    ((Character)player).Message(MessageHud.MessageType.Center, "$msg_blockedbyboss");
+                    player.Message(MessageHud.MessageType.Center, "$msg_blockedbyboss");
                     return;
                 }
             }
-            if (!((Humanoid)player).IsTeleportable(false))
+            if (!player.IsTeleportable(false))
             {
-                ((Character)player).Message(MessageHud.MessageType.Center, "$msg_noteleport");
+                player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
                 return;
             }
 
             Vector3 pos = zdo.GetVec3("ap_pos", Vector3.zero);
             Quaternion rot = Quaternion.Euler(0f, zdo.GetFloat("ap_yaw", 0f), 0f);
             float exit = zdo.GetFloat("ap_exit", 1f);
-            ((Character)player).TeleportTo(pos + rot * Vector3.forward * exit + Vector3.up, rot, true);
+            player.TeleportTo(pos + rot * Vector3.forward * exit + Vector3.up, rot, true);
         }
     }
 }
