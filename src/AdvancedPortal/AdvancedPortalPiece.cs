@@ -176,17 +176,17 @@ namespace AdvancedPortal
                 Near(on);
             }
 
-            foreach (Transform t2 in new Transform[] { LayerA, LayerB })
+            foreach (Transform layer in new Transform[] { LayerA, LayerB })
             {
-                if (t2 == null)
+                if (layer == null)
                 {
                     continue;
                 }
-                Renderer r = t2.GetComponent<Renderer>();
+                Renderer r = layer.GetComponent<Renderer>();
                 Color c = r.material.color;
                 // Layer B is held at 80 percent of the glow, so with a level of 0.5 layer A has
                 // alpha 0.5 and layer B 0.4.
-                c.a = (t2 == LayerA ? 1f : 0.8f) * level;
+                c.a = (layer == LayerA ? 1f : 0.8f) * level;
                 r.material.color = c;
             }
         }
@@ -296,10 +296,10 @@ namespace AdvancedPortal
                 }
 
                 // the game's own portal "connected" effect, played at the membrane.
-                TeleportWorld connected = wood.GetComponent<TeleportWorld>();
-                if (connected != null && connected.m_connected != null)
+                TeleportWorld teleport = wood.GetComponent<TeleportWorld>();
+                if (teleport != null && teleport.m_connected != null)
                 {
-                    GameObject[] made = connected.m_connected.Create(
+                    GameObject[] made = teleport.m_connected.Create(
                         Membrane.transform.position, transform.rotation, null);
                     if (made != null)
                     {

@@ -168,8 +168,8 @@ namespace AdvancedPortal
             membrane.transform.localPosition = OpeningMiddle * Scale + sink;
 
             var cutoutShader = Shader.Find("Sprites/Default") ?? Shader.Find("Standard");
-            var portalMaterial = HoleLayer(membrane.transform, "vortex a", Assets.LoadTexture("vortex_a.png"), cutoutShader, 1.00f, 0.000f, 1f, 1.25f);
-            var portalMaterial2 = HoleLayer(membrane.transform, "vortex b", Assets.LoadTexture("vortex_b.png"), cutoutShader, 0.93f, 0.104f, 0.8f, 1.00f);
+            var layerA = HoleLayer(membrane.transform, "vortex a", Assets.LoadTexture("vortex_a.png"), cutoutShader, 1.00f, 0.000f, 1f, 1.25f);
+            var layerB = HoleLayer(membrane.transform, "vortex b", Assets.LoadTexture("vortex_b.png"), cutoutShader, 0.93f, 0.104f, 0.8f, 1.00f);
 
             var lampChild = new GameObject("light");
             lampChild.transform.SetParent(membrane.transform, false);
@@ -253,8 +253,8 @@ namespace AdvancedPortal
             var component = portal.AddComponent<AdvancedPortalPiece>();
             component.Runes = runeRenderer;
             component.Membrane = membrane;
-            component.LayerA = portalMaterial;
-            component.LayerB = portalMaterial2;
+            component.LayerA = layerA;
+            component.LayerB = layerB;
             component.Lamp = lamp;
 
             Assets.RegisterScene(scene, portal);
