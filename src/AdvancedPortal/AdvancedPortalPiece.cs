@@ -77,9 +77,9 @@ namespace AdvancedPortal
         private ZDO Zdo => view != null && view.IsValid() ? view.GetZDO() : null;
 
         internal ZDOID Id => Zdo?.m_uid ?? ZDOID.None;
-        internal string PortalName => Zdo?.GetString("ap_name", "") ?? "";
-        internal ZDOID Target => Zdo?.GetZDOID("ap_target") ?? ZDOID.None;
-        internal string TargetName => Zdo?.GetString("ap_tname", "") ?? "";
+        internal string PortalName => Zdo?.GetString(AdvancedPortals.NameKey, "") ?? "";
+        internal ZDOID Target => Zdo?.GetZDOID(AdvancedPortals.TargetKey) ?? ZDOID.None;
+        internal string TargetName => Zdo?.GetString(AdvancedPortals.TargetNameKey, "") ?? "";
 
         private void Update()
         {
@@ -437,9 +437,9 @@ namespace AdvancedPortal
                 return;
             }
 
-            Vector3 pos = zdo.GetVec3("ap_pos", Vector3.zero);
-            Quaternion rot = Quaternion.Euler(0f, zdo.GetFloat("ap_yaw", 0f), 0f);
-            float exit = zdo.GetFloat("ap_exit", 1f);
+            Vector3 pos = zdo.GetVec3(AdvancedPortals.PosKey, Vector3.zero);
+            Quaternion rot = Quaternion.Euler(0f, zdo.GetFloat(AdvancedPortals.YawKey, 0f), 0f);
+            float exit = zdo.GetFloat(AdvancedPortals.ExitKey, 1f);
             player.TeleportTo(pos + rot * Vector3.forward * exit + Vector3.up, rot, true);
         }
     }

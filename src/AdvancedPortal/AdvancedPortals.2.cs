@@ -436,7 +436,7 @@ internal static class AdvancedPortals
         if (BusyFor(dest, id))
         {
             AdvancedPortalPlugin.Log.LogInfo($"Advanced Portal: {NameOf(dest, dest.GetPrefab() == Hash)} is connected to another portal already; refused.");
-            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ShowMessage", 2, "That portal is already connected to another portal.");
+            ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ShowMessage", (int)MessageHud.MessageType.Center, "That portal is already connected to another portal.");
             return;
         }
 

@@ -384,7 +384,7 @@ namespace AdvancedPortal
                 if (BusyFor(other, uid))
                 {
                     AdvancedPortalPlugin.Log.LogInfo("Advanced Portal: " + NameOf(other, other.GetPrefab() == Hash) + " is connected to another portal already; refused.");
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ShowMessage", 2,
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, "ShowMessage", (int)MessageHud.MessageType.Center,
                         "That portal is already connected to another portal.");
                     return;
                 }
