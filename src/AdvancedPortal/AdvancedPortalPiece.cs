@@ -343,9 +343,8 @@ namespace AdvancedPortal
         public string GetHoverText()
         {
             string name = PortalName;
-            string dest = TargetName;
             string head = name.Length > 0 ? "Advanced Portal \"" + name + "\"" : "Advanced Portal";
-            string target = Target.IsNone() ? "<color=orange>(no destination)</color>" : "-> " + dest;
+            string target = Target.IsNone() ? "<color=orange>(no destination)</color>" : "-> " + TargetName;
             return Localization.instance.Localize(
                 head + " " + target
                 + "\n[<color=yellow><b>$KEY_Use</b></color>] Choose destination"

@@ -11,7 +11,7 @@ namespace AdvancedPortal
     internal static class AdvancedPortals
     {
         internal const string PrefabName = "AdvancedPortal";
-        internal static readonly int Hash = StringExtensionMethods.GetStableHashCode(PrefabName);
+        internal static readonly int Hash = PrefabName.GetStableHashCode();
 
         // requirements to build the Advanced Portal
         private static readonly Tuple<string, int>[] Cost =
